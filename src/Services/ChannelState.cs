@@ -1,0 +1,16 @@
+using System.Net.NetworkInformation;
+using System.Security.Principal;
+using Microsoft.Win32;
+
+namespace Obronix.Insider.Services;
+
+/// <summary>
+/// Current Insider configuration.
+/// </summary>
+public sealed record ChannelState(
+    ChannelInfo? Current,
+    bool FlightSigning,
+    bool Telemetry,
+    string? RawBranch,
+    int Build,
+    bool IsServer);
