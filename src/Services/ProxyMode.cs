@@ -114,19 +114,7 @@ public static class ProxyMode
     {
         try
         {
-            string? ac;
-            using (var k = Registry.CurrentUser.OpenSubKey(
-                       @"Software\Microsoft\Windows\CurrentVersion\Internet Settings"))
-            {
-                ac = k?.GetValue("AutoConfigURL") as string;
-            }
-            var m = System.Text.RegularExpressions.Regex.Match(
-                ac ?? "", @"^http://127\.0\.0\.1:(\d+)/proxy\.pac$",
-                System.Text.RegularExpressions.RegexOptions.IgnoreCase);
-            if (!m.Success) { return; }
-            var port = int.Parse(m.Groups[1].Value);
-            // чужой ключ (другая программа) трогать нельзя: адрес должен попадать в диапазон 1.x
-            if (port is < 19824 or > 19834) { return; }
+            if (LocalPacV1() is not (var port, var ac)) { return; }
             // If anything still listens on the port, the PAC is considered alive and nothing
             // changes.
             var alive = System.Net.NetworkInformation.IPGlobalProperties.GetIPGlobalProperties()
@@ -145,6 +133,25 @@ public static class ProxyMode
             Log.Info($"снят мёртвый локальный PAC 1.x ({ac}), режим {(wasEnabled ? "восстановлен" : "был выключен")}: теперь {Read().Kind}");
         }
         catch (Exception ex) { Log.Error("уборка локального PAC 1.x", ex); }
+    }
+
+    /// <summary>локальный PAC 1.x в "AutoConfigURL" из HKCU: порт и адрес; null – там не он</summary>
+    internal static (int Port, string Url)? LocalPacV1()
+    {
+        string? ac;
+        using (var k = Registry.CurrentUser.OpenSubKey(
+                   @"Software\Microsoft\Windows\CurrentVersion\Internet Settings"))
+        {
+            ac = k?.GetValue("AutoConfigURL") as string;
+        }
+        var m = System.Text.RegularExpressions.Regex.Match(
+            ac ?? "", @"^http://127\.0\.0\.1:(\d+)/proxy\.pac$",
+            System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+        if (!m.Success) { return null; }
+        var port = int.Parse(m.Groups[1].Value);
+        // чужой ключ (другая программа) трогать нельзя: адрес должен попадать в диапазон 1.x
+        if (port is < 19824 or > 19834) { return null; }
+        return (port, ac!);
     }
 
     private static ProcResult SetMachine(string pacUrl)
