@@ -31,6 +31,10 @@ public sealed class Settings
     public int? TelemetryBefore { get; set; }
     /// <summary>режим 1.x уже перенесён (проверяется один раз)</summary>
     public bool ModeFromV1Checked { get; set; }
+    /// <summary>имя файла версии вместо встроенного; null – встроенное</summary>
+    public string? UpdateManifest { get; set; }
+    /// <summary>версия, о которой уже показано уведомление</summary>
+    public string? UpdateToasted { get; set; }
 
     public static Settings Load()
     {

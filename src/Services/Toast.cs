@@ -65,4 +65,24 @@ public static class Toast
             return false;
         }
     }
+
+    /// <summary>показать уведомление без ссылки; false – Windows его не приняла</summary>
+    public static bool ShowInfo(string title, string text)
+    {
+        try
+        {
+            var e = System.Security.SecurityElement.Escape;
+            var doc = new XmlDocument();
+            doc.LoadXml("<toast><visual><binding template=\"ToastGeneric\"><text>" + e(title) + "</text><text>" + e(text) +
+                "</text></binding></visual></toast>");
+            ToastNotificationManager.CreateToastNotifier(Aumid).Show(new ToastNotification(doc));
+            Log.Info("уведомление показано: " + text);
+            return true;
+        }
+        catch (Exception ex)
+        {
+            Log.Error("уведомление Windows не показано", ex);
+            return false;
+        }
+    }
 }
