@@ -24,9 +24,9 @@ public static class Program
         // background instance is running.
         if (HasArg(args, "--uninstall"))
         {
-            var us = Settings.Load();
+            var settings = Settings.Load();
             if (ProxyMode.Read().Enabled)
-                Log.Info("удаление: " + ProxyMode.Disable(us).Item2);
+                Log.Info("удаление: " + ProxyMode.Disable(settings).Message);
             AutoStart.Remove();
             return 0;
         }
@@ -89,7 +89,7 @@ public static class Program
                 (ok, detail) = ProxyMode.Disable(s);
                 break;
             case "--leave":
-                (ok, _, detail) = Obronix.Insider.Services.InsiderChannel.Leave(s);
+                (ok, _, detail) = InsiderChannel.Leave(s);
                 break;
             case "--channel":
             {
@@ -97,10 +97,10 @@ public static class Program
                 // an unknown channel.
                 var id = Array.IndexOf(args, "--channel") + 1 < args.Length
                     ? args[Array.IndexOf(args, "--channel") + 1] : "";
-                var ch = Obronix.Insider.Services.InsiderChannel.All
+                var ch = InsiderChannel.All
                     .FirstOrDefault(c => string.Equals(c.Id, id, StringComparison.OrdinalIgnoreCase));
                 if (ch is null) { ok = false; detail = "неизвестный канал: " + id; break; }
-                (ok, var reboot, var d) = Obronix.Insider.Services.InsiderChannel.Enroll(ch, s);
+                (ok, var reboot, var d) = InsiderChannel.Enroll(ch, s);
                 detail = d + (reboot ? " [нужна перезагрузка]" : "");
                 break;
             }
@@ -110,11 +110,11 @@ public static class Program
         }
         // State is read after the action, so the log shows its result; --status only logs and
         // always returns 0.
-        var m = ProxyMode.Read();
-        var ch2 = Obronix.Insider.Services.InsiderChannel.Read();
-        Log.Info($"CLI {cmd}: {(ok ? "OK" : "СБОЙ")} – {detail} | режим {m.Kind} ({m.AutoconfigUrl ?? "-"}) "
-            + $"| канал {ch2.Current?.Id ?? ch2.RawBranch ?? "нет"}, flightsigning {(ch2.FlightSigning ? "да" : "нет")}, "
-            + $"телеметрия {(ch2.Telemetry ? "да" : "нет")}, сборка {ch2.Build}");
+        var proxy = ProxyMode.Read();
+        var channel = InsiderChannel.Read();
+        Log.Info($"CLI {cmd}: {(ok ? "OK" : "СБОЙ")} – {detail} | режим {proxy.Kind} ({proxy.AutoconfigUrl ?? "-"}) "
+            + $"| канал {channel.Current?.Id ?? channel.RawBranch ?? "нет"}, flightsigning {(channel.FlightSigning ? "да" : "нет")}, "
+            + $"телеметрия {(channel.Telemetry ? "да" : "нет")}, сборка {channel.Build}");
         return ok ? 0 : 1;
     }
 
