@@ -115,7 +115,7 @@ public partial class App : Application
     // второй запуск просит уже работающий экземпляр показать окно (именованное событие)
     private void StartShowListener()
     {
-        _showEvent = new EventWaitHandle(false, EventResetMode.AutoReset, @"Local\Obronix.Insider.Show");
+        _showEvent = new EventWaitHandle(false, EventResetMode.AutoReset, Program.ShowEventName);
         _showThread = new Thread(() =>
         {
             while (!_quitting)
