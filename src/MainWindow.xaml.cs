@@ -341,8 +341,7 @@ public sealed partial class MainWindow : Window
             return;
         }
         bool on = BackgroundSwitch.IsOn;
-        // The second argument is passed as false when called from this switch.
-        App.Current.ApplyBackground(on, false);
+        App.Current.ApplyBackground(on);
         Say(on
             ? "Obronix Insider будет работать в фоне и запускаться при входе в Windows."
             : "Фоновая работа выключена. Получение сборок от этого не меняется.",
@@ -361,7 +360,6 @@ public sealed partial class MainWindow : Window
     private static Button MakeRebootButton()
     {
         Button button = new() { Content = "Перезагрузить" };
-        // Restarts after 5 seconds with a comment; the value 10000 is passed to Proc.Run.
         button.Click += (_, _) => Proc.Run(Proc.Sys("shutdown.exe"),
             "/r /t 5 /c \"Obronix Insider: перезагрузка для инсайдерских сборок\"", 10000);
         return button;
