@@ -1,7 +1,3 @@
-using System.Net.NetworkInformation;
-using System.Security.Principal;
-using Microsoft.Win32;
-
 namespace Obronix.Insider.Services;
 
 /// <summary>
