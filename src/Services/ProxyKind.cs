@@ -1,7 +1,7 @@
 namespace Obronix.Insider.Services;
 
 /// <summary>
-/// Explicit numeric values; changing one changes what stored numbers mean.
+/// Что стоит в системном прокси WinHTTP (ProxyState.Kind).
 /// </summary>
 public enum ProxyKind
 {

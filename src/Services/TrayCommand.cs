@@ -1,7 +1,7 @@
 namespace Obronix.Insider.Services;
 
 /// <summary>
-/// Explicit numeric values; changing one changes what stored numbers mean.
+/// Команда из меню значка в трее.
 /// </summary>
 public enum TrayCommand
 {
