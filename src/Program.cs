@@ -113,8 +113,7 @@ public static class Program
         var proxy = ProxyMode.Read();
         var channel = InsiderChannel.Read();
         Log.Info($"CLI {cmd}: {(ok ? "OK" : "СБОЙ")} – {detail} | режим {proxy.Kind} ({proxy.AutoconfigUrl ?? "-"}) "
-            + $"| канал {channel.Current?.Id ?? channel.RawBranch ?? "нет"}, flightsigning {(channel.FlightSigning ? "да" : "нет")}, "
-            + $"телеметрия {(channel.Telemetry ? "да" : "нет")}, сборка {channel.Build}");
+            + $"| {InsiderChannel.Describe(channel)}, сборка {channel.Build}");
         return ok ? 0 : 1;
     }
 

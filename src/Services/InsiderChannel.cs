@@ -151,6 +151,7 @@ public static class InsiderChannel
         (SelectionKey, "UIRing", "External"),
     ];
 
-    private static string Describe(ChannelState st) =>
+    /// <summary>канал, подпись сборок и телеметрия одной строкой – для журнала</summary>
+    internal static string Describe(ChannelState st) =>
         $"канал {st.Current?.Id ?? st.RawBranch ?? "нет"}, flightsigning {(st.FlightSigning ? "да" : "нет")}, телеметрия {(st.Telemetry ? "да" : "нет")}";
 }
